@@ -1,7 +1,9 @@
 using HTTPAnalyzer;
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 
 namespace HttpAnalyzerFFAutoV5
 {
@@ -146,6 +148,71 @@ namespace HttpAnalyzerFFAutoV5
         [MethodImpl(MethodImplOptions.InternalCall)]
         [DispId(309)]
         public virtual extern void DeleteAllCookies();
+
+        public virtual extern event ILogEvents_OnNewEntryEventHandler OnNewEntry;
+
+        public virtual extern event ILogEvents_OnUpdateEntryEventHandler OnUpdateEntry;
+    }
+
+    [ComImport]
+    [Guid("7900181B-E5BF-4C47-926A-C9EA2E57E7DD")]
+    [CoClass(typeof(HttpAnalyzerFirefoxClass))]
+    public interface HttpAnalyzerFirefox : IHttpAnalyzerFirefox, ILogEvents_Event
+    {
+    }
+
+    [ComVisible(false)]
+    [TypeLibType(TypeLibTypeFlags.FHidden)]
+    [ComEventInterface(typeof(ILogEvents), typeof(ILogEvents_EventProvider))]
+    public interface ILogEvents_Event
+    {
+        event ILogEvents_OnNewEntryEventHandler OnNewEntry;
+
+        event ILogEvents_OnUpdateEntryEventHandler OnUpdateEntry;
+    }
+
+    /// <summary>
+    /// Advises a sink of its own for each handler added at the object's ILogEvents connection
+    /// point, and unadvises it when the handler is removed.
+    /// </summary>
+    internal sealed class ILogEvents_EventProvider : ILogEvents_Event
+    {
+        private IConnectionPoint m_ConnectionPoint;
+        private List<ILogEvents_SinkHelper> m_aEventSinkHelpers = new List<ILogEvents_SinkHelper>();
+
+        public ILogEvents_EventProvider(object pointContainer)
+        {
+            Guid iid = typeof(ILogEvents).GUID;
+            ((IConnectionPointContainer)pointContainer).FindConnectionPoint(ref iid, out m_ConnectionPoint);
+        }
+
+        public event ILogEvents_OnNewEntryEventHandler OnNewEntry
+        {
+            add { Advise(new ILogEvents_SinkHelper { m_OnNewEntryDelegate = value }); }
+            remove { Unadvise(value, sink => sink.m_OnNewEntryDelegate); }
+        }
+
+        public event ILogEvents_OnUpdateEntryEventHandler OnUpdateEntry
+        {
+            add { Advise(new ILogEvents_SinkHelper { m_OnUpdateEntryDelegate = value }); }
+            remove { Unadvise(value, sink => sink.m_OnUpdateEntryDelegate); }
+        }
+
+        private void Advise(ILogEvents_SinkHelper sink)
+        {
+            m_ConnectionPoint.Advise(sink, out sink.m_dwCookie);
+            m_aEventSinkHelpers.Add(sink);
+        }
+
+        private void Unadvise(Delegate handler, Func<ILogEvents_SinkHelper, Delegate> held)
+        {
+            int index = m_aEventSinkHelpers.FindIndex(sink => handler != null && held(sink) == handler);
+            if (index >= 0)
+            {
+                m_ConnectionPoint.Unadvise(m_aEventSinkHelpers[index].m_dwCookie);
+                m_aEventSinkHelpers.RemoveAt(index);
+            }
+        }
     }
 
     /// <summary>
