@@ -70,10 +70,10 @@ namespace Stubs
             Cache.Add(URL);
             SessionCookies.Add(URL);
             PersistentCookies.Add(URL);
-            LogEntry entry = new LogEntry { URL = URL };
-            bool discard = false;
             if (Recording && !Paused && (Filter == null || URL.Contains(Filter)))
             {
+                LogEntry entry = new LogEntry { URL = URL };
+                bool discard = false;
                 sinks.Values.ToList().ForEach(sink => sink.OnNewEntry(entry, ref discard));
                 if (!discard)
                 {
@@ -142,8 +142,8 @@ namespace Stubs
 
         public static ILogEvents_Event Of(object comObject)
         {
-            Type provider = typeof(ILogEvents_Event).GetCustomAttribute<ComEventInterfaceAttribute>().EventProvider;
-            return Providers.GetValue(comObject, key => (ILogEvents_Event)Activator.CreateInstance(provider, key));
+            return Providers.GetValue(comObject, key => (ILogEvents_Event)Activator.CreateInstance(
+                typeof(ILogEvents_Event).GetCustomAttribute<ComEventInterfaceAttribute>().EventProvider, key));
         }
     }
 }
